@@ -205,14 +205,15 @@ namespace BrowserCacheBustingUtilities
 				var path = paths[i];
 				if (!string.IsNullOrWhiteSpace(AssetRootPath))
 				{
-					// The form with a trailing backslash is replaced first, so the separator after
-					// the token is taken away along with it. Only then is a bare token replaced.
-					path = path.Replace("%AssetRootPath%" + @"\", AssetRootPath);
+					// The form with a trailing directory separator is replaced first, so the
+					// separator after the token is taken away along with it. Only then is a bare
+					// token replaced.
+					path = path.Replace("%AssetRootPath%" + Path.DirectorySeparatorChar, AssetRootPath);
 					path = path.Replace("%AssetRootPath%", AssetRootPath);
 				}
 				if (!string.IsNullOrWhiteSpace(SourceRootPath))
 				{
-					path = path.Replace("%SourceRootPath%" + @"\", SourceRootPath);
+					path = path.Replace("%SourceRootPath%" + Path.DirectorySeparatorChar, SourceRootPath);
 					path = path.Replace("%SourceRootPath%", SourceRootPath);
 				}
 				paths[i] = path;
@@ -222,7 +223,7 @@ namespace BrowserCacheBustingUtilities
 		public static string GetConsoleArguments()
 		{
 			var sb = new StringBuilder();
-			sb.AppendLine("Example usage: BrowserCacheBustingConsole.exe -afp:c:\\dev\\web\\assets -srfp:c:\\dev\\web -sfp:c:\\dev\\web -eafe:swf,fla -esfp:c:\\dev\\web\\bin");
+			sb.AppendLine("Example usage: BrowserCacheBustingConsole.exe -afp:c:\\dev\\web\\assets -srfp:c:\\dev\\web -sfp:c:\\dev\\web -afef:swf,fla -esfp:c:\\dev\\web\\bin");
 			sb.AppendLine();
 
 			sb.AppendLine("   -c:     0 = Cache Bust (DEFAULT)");
@@ -252,7 +253,7 @@ namespace BrowserCacheBustingUtilities
 			sb.AppendLine("   -sfeft: 0 = Source File extensions filter type - Exclude (DEFAULT)");
 			sb.AppendLine("           1 = Source File extensions filter type - Include");
 			sb.AppendLine("   -d:     0 = Keep old asset file versions (DEFAULT)");
-			sb.AppendLine("           1 = Keep old asset file versions");
+			sb.AppendLine("           1 = Delete old asset file versions");
 			sb.AppendLine("   -i:     Included domain names (comma delimited)");
 			sb.AppendLine();
 			return sb.ToString();
@@ -705,9 +706,9 @@ namespace BrowserCacheBustingUtilities
 		{
 			var path = pathBefore;
 			var paths = path.Split(new[] { "/", @"\" }, StringSplitOptions.RemoveEmptyEntries).ToList();
-			// Everything after the last backslash is dropped, which leaves the containing
-			// directory of a file path.
-			var sourcePath = originalFilePath.Substring(0, originalFilePath.LastIndexOf(@"\"));
+			// Everything after the last directory separator is dropped, which leaves the
+			// containing directory of a file path.
+			var sourcePath = originalFilePath.Substring(0, originalFilePath.LastIndexOf(Path.DirectorySeparatorChar));
 			var sourcePaths = sourcePath.Split(new[] { "/", @"\" }, StringSplitOptions.RemoveEmptyEntries).ToList();
 			// A leading "~" means the application root. It is removed, so the rest of the path is
 			// resolved from the root path passed in.
@@ -730,7 +731,8 @@ namespace BrowserCacheBustingUtilities
 					continue;
 				sourcePaths.Add(p);
 			}
-			var combinedPath = string.Join(@"\", sourcePaths);
+			// An absolute path that starts with "/" gets its root back, which the split dropped.
+			var combinedPath = (sourcePath.StartsWith("/") ? "/" : string.Empty) + string.Join(Path.DirectorySeparatorChar.ToString(), sourcePaths);
 			return string.Equals(FileManager.GetDirectoryPath(asset.DirectoryPath), FileManager.GetDirectoryPath(combinedPath), StringComparison.CurrentCultureIgnoreCase);
 		}
 	}

@@ -5,7 +5,7 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using BrowserCacheBustingUtilities;
-using CacheBuster;
+using static BrowserCacheBustingUtilities.CacheBuster;
 
 namespace BrowserCacheBustingUtilities
 {
@@ -75,7 +75,7 @@ namespace BrowserCacheBustingUtilities
                     // Next, add all of the folders that are not to be excluded. (this will add the entire hierarchy.. This can be prevented explictly excluding the parent folder)
                     foreach (var childFolder in folder.GetDirectories("*.*", SearchOption.AllDirectories))
                     {
-                        // GetDirectoryPath adds the trailing backslash so an excluded "C:\a\b\"
+                        // GetDirectoryPath adds the trailing separator so an excluded "C:\a\b\"
                         // matches "C:\a\b" itself but not a sibling like "C:\a\bc".
                         if (fileSearchData.ExcludedFolderPaths.Any(c => GetDirectoryPath(childFolder.FullName).StartsWith(c, StringComparison.CurrentCultureIgnoreCase)))
                         {
@@ -236,7 +236,7 @@ namespace BrowserCacheBustingUtilities
                     OriginalHash = hash,
                     NewFilePath = newFilePath,
                     NewHash = newHash,
-                    DirectoryPath = filePath.Substring(0, filePath.LastIndexOf("\\") + 1)
+                    DirectoryPath = filePath.Substring(0, filePath.LastIndexOf(Path.DirectorySeparatorChar) + 1)
                 };
 
                 results.Add(asset);
@@ -340,20 +340,20 @@ namespace BrowserCacheBustingUtilities
             name += string.Format(MD5HashFormatString, hash, ext);
 
             var dir = fi.Directory.FullName;
-            if (!dir.EndsWith("\\")) dir += "\\";
+            if (!dir.EndsWith(Path.DirectorySeparatorChar)) dir += Path.DirectorySeparatorChar;
 
             return dir + name;
         }
 
         /// <summary>
-        /// Ensures the path always ends with "\"
+        /// Ensures the path always ends with the directory separator ("\" on Windows, "/" elsewhere)
         /// </summary>
         /// <param name="path"></param>
         /// <returns></returns>
         internal static string GetDirectoryPath(string path)
         {
             // Ensures prefix comparisons stop at a folder boundary.
-            if (!path.EndsWith("\\")) path += "\\";
+            if (!path.EndsWith(Path.DirectorySeparatorChar)) path += Path.DirectorySeparatorChar;
             return path;
         }
     }

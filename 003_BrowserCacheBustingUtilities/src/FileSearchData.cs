@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using CacheBuster;
+using static BrowserCacheBustingUtilities.CacheBuster;
 
 namespace BrowserCacheBustingUtilities
 {
