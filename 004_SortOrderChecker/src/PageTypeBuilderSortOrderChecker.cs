@@ -36,6 +36,7 @@ public class PageTypeBuilderSortOrderChecker : Task
         var treatAsErrors = TreatAsErrors.ItemSpec.Trim() == "1";
 
         var returnValue = new SortOrderChecker().CheckSortOrders(SortOrderChecker.RunType.BuildTask, folderPath, treatAsErrors, this);
-        return returnValue;
+        // Problems fail the build only when they are logged as errors; warnings let it go on.
+        return returnValue || !treatAsErrors;
     }
 }

@@ -103,19 +103,20 @@ namespace PageTypeBuilder.SortOrderChecker
                 else if (argument.StartsWith("-b:"))
                 {
                     var value = GetValue(argument.Substring(3));
-                    // A trailing backslash makes DirectoryInfo treat the value as a folder path.
-                    if (!value.EndsWith("\\"))
+                    // A trailing directory separator makes DirectoryInfo treat the value as a
+                    // folder path.
+                    if (!value.EndsWith(Path.DirectorySeparatorChar))
                     {
-                        value += "\\";
+                        value += Path.DirectorySeparatorChar;
                     }
                     binFolder = new DirectoryInfo(value);
                 }
                 else if (argument.StartsWith("-p:"))
                 {
                     var value = GetValue(argument.Substring(3));
-                    if (!value.EndsWith("\\"))
+                    if (!value.EndsWith(Path.DirectorySeparatorChar))
                     {
-                        value += "\\";
+                        value += Path.DirectorySeparatorChar;
                     }
                     projectFolder = new DirectoryInfo(value);
                 }
