@@ -26,14 +26,14 @@ namespace BrowserCacheBustingTests
 
 		private void Write(string relativePath, string content)
 		{
-			var path = Path.Combine(_root, relativePath);
+			var path = Folder(relativePath);
 			Directory.CreateDirectory(Path.GetDirectoryName(path));
 			File.WriteAllText(path, content);
 		}
 
 		private string Read(string relativePath)
 		{
-			return File.ReadAllText(Path.Combine(_root, relativePath));
+			return File.ReadAllText(Folder(relativePath));
 		}
 
 		private string Folder(string relativePath)
