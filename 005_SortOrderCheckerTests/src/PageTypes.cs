@@ -49,6 +49,13 @@ namespace SortOrderCheckerTests
         public virtual ImageGroup Teaser { get; set; }
     }
 
+    [PageType]
+    public class UnnamedPage
+    {
+        [PageTypeProperty(SortOrder = 1)]
+        public virtual string Title { get; set; }
+    }
+
     public class ImageGroup
     {
         [PageTypeProperty(SortOrder = 1)]

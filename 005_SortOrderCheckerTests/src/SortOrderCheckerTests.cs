@@ -187,7 +187,8 @@ namespace SortOrderCheckerTests
                     string.Format(statement, 102, "Image-Alt", "Article"),
                     string.Format(statement, 5, "Title", "Editor''s choice"),
                     string.Format(statement, 1, "Teaser-Url", "Editor''s choice"),
-                    string.Format(statement, 2, "Teaser-Alt", "Editor''s choice")
+                    string.Format(statement, 2, "Teaser-Alt", "Editor''s choice"),
+                    string.Format(statement, 1, "Title", string.Empty)
                 };
             Assert.Equal(expected, File.ReadAllLines(outputFilePath));
         }

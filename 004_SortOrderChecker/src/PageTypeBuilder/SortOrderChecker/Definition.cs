@@ -10,7 +10,7 @@ namespace PageTypeBuilder.SortOrderChecker
 
         /// <summary>
         /// Reads a public Name property by reflection and returns an empty string when there is
-        /// none. It throws if Attribute is null.
+        /// none or it is not set. It throws if Attribute is null.
         /// </summary>
         public string PageTypeName
         {
@@ -18,7 +18,7 @@ namespace PageTypeBuilder.SortOrderChecker
             {
                 var type = Attribute.GetType();
                 var property = type.GetProperty("Name", BindingFlags.Public | BindingFlags.Instance);
-                return property != null ? (string)property.GetValue(Attribute, null) : string.Empty;
+                return property != null ? (string)property.GetValue(Attribute, null) ?? string.Empty : string.Empty;
             }
         }
 
