@@ -103,6 +103,7 @@ namespace BrowserCacheBustingTests
 			Write("js/app.js", "app");
 			Write("index.html", "<link href=\"css/site.css\"><script src=\"/js/app.js\"></script><script src=\"~/js/app.js?v=1\"></script><script src=\"http://cdn.example.com/js/app.js\"></script><img src=\"img/a.png\">");
 			Write("sub/page.html", "<script src=\"../js/app.js\"></script>");
+			Write("js/LICENSE", "mit");
 
 			var output = Run(SiteArguments("-i:cdn.example.com"));
 
@@ -115,7 +116,8 @@ namespace BrowserCacheBustingTests
 			Assert.Equal(string.Format("<link href=\"css/{0}\"><script src=\"/js/{1}\"></script><script src=\"~/js/{1}?v=1\"></script><script src=\"http://cdn.example.com/js/{1}\"></script><img src=\"img/{2}\">", css, js, png), Read("index.html"));
 			Assert.Equal(string.Format("<script src=\"../js/{0}\"></script>", js), Read("sub/page.html"));
 			Assert.Equal(string.Format("body{{background:url(../img/{0})}}", png), Read("css/" + css));
-			Assert.Contains("Number of asset files renamed: 3", output);
+			Assert.NotNull(Hashed("js", "LICENSE"));
+			Assert.Contains("Number of asset files renamed: 4", output);
 			Assert.Contains("Number of asset files deleted: 0", output);
 			Assert.Contains("Number of source files updated: 4", output);
 		}
@@ -132,6 +134,17 @@ namespace BrowserCacheBustingTests
 			Assert.NotNull(Hashed("js", "app"));
 			Assert.Equal(html, Read("index.html"));
 			Assert.Contains("Number of source files updated: 0", output);
+		}
+
+		[Fact]
+		public void SiteRootedReferencesInASubfolderResolveFromTheRoot()
+		{
+			Write("site.css", "root");
+			Write("sub/page.html", "<link href=\"/site.css\">");
+
+			Run("-afp:" + _root, "-srfp:" + _root, "-sfp:" + _root, "-afef:css", "-afeft:1");
+
+			Assert.Equal(string.Format("<link href=\"/{0}\">", Hashed("", "site")), Read("sub/page.html"));
 		}
 
 		[Fact]
@@ -213,6 +226,10 @@ namespace BrowserCacheBustingTests
 
 			Assert.Contains("Source folders unique extensions:" + Environment.NewLine + ".html : 1", together);
 			Assert.Equal(separately, together);
+
+			Write("my-site web/a.css", "a");
+			var spaced = Run(string.Join(" ", "-c:1", "-afp:" + Folder("my-site web"), "-srfp:" + _root, "-sfp:" + _root));
+			Assert.Contains("Asset folders unique extensions:" + Environment.NewLine + ".css : 1", spaced);
 		}
 
 		[Fact]

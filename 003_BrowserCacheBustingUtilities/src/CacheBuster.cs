@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace BrowserCacheBustingUtilities
 {
@@ -97,10 +98,11 @@ namespace BrowserCacheBustingUtilities
 				var count = validArguments.Count(prefix => argument.Contains(" " + prefix));
 				if (count > 1)
 				{
-					// The text is split on spaces and dashes, and the dash is put back on each
-					// piece so every piece looks like a normal "-x:value" argument again. For
-					// example, " -afp:a -sfp:b" becomes "-afp:a" and "-sfp:b".
-					arguments = argument.Trim().Split(new[] { " ", "-" }, StringSplitOptions.RemoveEmptyEntries);
+					// The text is split at each space and dash that start a known switch, and the
+					// dash is put back on each piece so every piece looks like a normal "-x:value"
+					// argument again. For example, " -afp:a -sfp:b" becomes "-afp:a" and "-sfp:b",
+					// while a space or dash inside a path stays in its value.
+					arguments = Regex.Split(argument, " -(?=(?:" + string.Join("|", validArguments.Select(prefix => Regex.Escape(prefix.Substring(1)))) + "))").Where(piece => piece.Length > 0).ToArray();
 					for (int i = 0; i < arguments.Length; i++)
 						arguments[i] = "-" + arguments[i];
 				}
@@ -714,9 +716,10 @@ namespace BrowserCacheBustingUtilities
 			// resolved from the root path passed in.
 			if (paths.Count > 0 && paths.First() == "~")
 				paths.RemoveAt(0);
-			// With no directory part, the asset must be in the same directory as the source file.
+			// With no directory part, the asset must be in the directory the path is resolved
+			// from: the source file's own, or the root for a site-rooted path.
 			if (paths.Count == 0)
-				return string.Equals(FileManager.GetDirectoryPath(asset.DirectoryPath), FileManager.GetDirectoryPath(sourceFile.DirectoryPath), StringComparison.CurrentCultureIgnoreCase);
+				return string.Equals(FileManager.GetDirectoryPath(asset.DirectoryPath), FileManager.GetDirectoryPath(sourcePath), StringComparison.CurrentCultureIgnoreCase);
 			foreach (var p in paths)
 			{
 				// A ".." above the top of the path stays at the top and does not fail. For

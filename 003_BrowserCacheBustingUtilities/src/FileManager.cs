@@ -312,8 +312,8 @@ namespace BrowserCacheBustingUtilities
             {
                 name = name.Substring(name.IndexOf(MD5HashSuffix) + MD5HashSuffix.Length);
                 // Takes the text up to the next dot, e.g. "app_MD5HASH_ab12.min.js" gives "ab12";
-                // a marked name with no later dot makes IndexOf return -1 and Substring throw.
-                return name.Substring(0, name.IndexOf("."));
+                // a marked name with no later dot, such as an extensionless file, gives the rest.
+                return name.Contains(".") ? name.Substring(0, name.IndexOf(".")) : name;
             }
 
             return string.Empty;
