@@ -241,8 +241,8 @@ namespace PageTypeBuilder.SortOrderChecker
         public static void LoadAssemblies(DirectoryInfo assemblyFolder)
         {
             // The extra EndsWith filter matters because the "*.dll" search pattern can also match
-            // longer extensions.
-            var fileInfos = assemblyFolder.GetFiles("*.dll").Where(current => current.Name.EndsWith(".dll")).ToList();
+            // longer extensions. Both ignore case, so "Site.DLL" is loaded too.
+            var fileInfos = assemblyFolder.GetFiles("*.dll", new EnumerationOptions { MatchCasing = MatchCasing.CaseInsensitive, AttributesToSkip = 0 }).Where(current => current.Name.EndsWith(".dll", StringComparison.OrdinalIgnoreCase)).ToList();
 
             foreach (var fileInfo in fileInfos)
             {
