@@ -47,9 +47,10 @@ namespace BrowserCacheBustingTests
 						{      
 						  if (zipEntry.Name != String.Empty)
 						  {
-							 // Entry names are joined with a backslash, which assumes a Windows
-							 // path.
-							 string extractedFileName = deployDirectory + @"\" + zipEntry.Name;
+							 // Entry names are joined with the platform's separator; an entry in a
+							 // sub-folder gets its folder even when the archive lists none.
+							 string extractedFileName = Path.Combine(deployDirectory, zipEntry.Name);
+							 Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(extractedFileName)));
 
 							 //check to see if the file exists it will be skipped if it does.
 
@@ -75,7 +76,7 @@ namespace BrowserCacheBustingTests
 						} else if (zipEntry.IsDirectory)
 						{
 							// Directory entries only create folders that are not yet present.
-							string extractedDirectory = deployDirectory + @"\" + zipEntry.Name;
+							string extractedDirectory = Path.Combine(deployDirectory, zipEntry.Name);
 							if( !Directory.Exists(extractedDirectory)) Directory.CreateDirectory(extractedDirectory);	
 						}
 
