@@ -10,15 +10,15 @@ namespace BrowserCacheBusting
         /// </summary>
         static void Main(string[] arguments)
         {
-            // Determine if help was requested.
+            // Determine if anything other than help was requested.
 
-            var helpWasRequested =
+            var runWasRequested =
                 (arguments.Length > 0
                  && !(arguments.Length == 1 && (arguments[0] == "?" || arguments[0] == "/?")));
 
             // If insufficient information was provided or help was requested, print the help text.
 
-            if (!helpWasRequested)
+            if (!runWasRequested)
             {
                 // This is reached only with no arguments or a single "?" or "/?"; any other input,
                 // including "?" alongside further arguments, goes on to validation.

@@ -134,49 +134,49 @@ namespace BrowserCacheBustingUtilities
 					AssetFilePathsFilter = ProcessFilePathArguments(argument.Substring(6));
 				if (argument.StartsWith("-afpft:"))
 				{
-					Filter fileNameFilter;
-					if (Enum.TryParse(argument.Substring(7), out fileNameFilter))
-						AssetFilePathsFilterType = fileNameFilter;
+					Filter filterType;
+					if (Enum.TryParse(argument.Substring(7), out filterType))
+						AssetFilePathsFilterType = filterType;
 				}
 				if (argument.StartsWith("-afnf:"))
 					AssetFileNamesFilter = ProcessFilePathArguments(argument.Substring(6));
 				if (argument.StartsWith("-afnft:"))
 				{
-					Filter fileNameFilter;
-					if (Enum.TryParse(argument.Substring(7), out fileNameFilter))
-						AssetFileNamesFilterType = fileNameFilter;
+					Filter filterType;
+					if (Enum.TryParse(argument.Substring(7), out filterType))
+						AssetFileNamesFilterType = filterType;
 				}
 				if (argument.StartsWith("-afef:"))
 					AssetFileExtensionsFilter = ProcessFilePathArguments(argument.Substring(6), PathType.Extension);
 				if (argument.StartsWith("-afeft:"))
 				{
-					Filter fileNameFilter;
-					if (Enum.TryParse(argument.Substring(7), out fileNameFilter))
-						AssetFileExtensionsFilterType = fileNameFilter;
+					Filter filterType;
+					if (Enum.TryParse(argument.Substring(7), out filterType))
+						AssetFileExtensionsFilterType = filterType;
 				}
 				if (argument.StartsWith("-sfpf:"))
 					SourceFilePathsFilter = ProcessFilePathArguments(argument.Substring(6));
 				if (argument.StartsWith("-sfpft:"))
 				{
-					Filter fileNameFilter;
-					if (Enum.TryParse(argument.Substring(7), out fileNameFilter))
-						SourceFilePathsFilterType = fileNameFilter;
+					Filter filterType;
+					if (Enum.TryParse(argument.Substring(7), out filterType))
+						SourceFilePathsFilterType = filterType;
 				}
 				if (argument.StartsWith("-sfnf:"))
 					SourceFileNamesFilter = ProcessFilePathArguments(argument.Substring(6));
 				if (argument.StartsWith("-sfnft:"))
 				{
-					Filter fileNameFilter;
-					if (Enum.TryParse(argument.Substring(7), out fileNameFilter))
-						SourceFileNamesFilterType = fileNameFilter;
+					Filter filterType;
+					if (Enum.TryParse(argument.Substring(7), out filterType))
+						SourceFileNamesFilterType = filterType;
 				}
 				if (argument.StartsWith("-sfef:"))
 					SourceFileExtensionsFilter = ProcessFilePathArguments(argument.Substring(6), PathType.Extension);
 				if (argument.StartsWith("-sfeft:"))
 				{
-					Filter fileNameFilter;
-					if (Enum.TryParse(argument.Substring(7), out fileNameFilter))
-						SourceFileExtensionsFilterType = fileNameFilter;
+					Filter filterType;
+					if (Enum.TryParse(argument.Substring(7), out filterType))
+						SourceFileExtensionsFilterType = filterType;
 				}
 
 				if (argument.StartsWith("-i:"))
@@ -310,10 +310,10 @@ namespace BrowserCacheBustingUtilities
 			IncludedDomainNames = new List<string>();
 			DeleteOldFileVersions = false;
 
-			CommandType ct;
+			CommandType commandType;
 			if (!string.IsNullOrWhiteSpace(System.Configuration.ConfigurationManager.AppSettings["Command"]))
-				if (Enum.TryParse(System.Configuration.ConfigurationManager.AppSettings["Command"], out ct))
-					Command = ct;
+				if (Enum.TryParse(System.Configuration.ConfigurationManager.AppSettings["Command"], out commandType))
+					Command = commandType;
 			if (!string.IsNullOrWhiteSpace(System.Configuration.ConfigurationManager.AppSettings["AssetRootPath"]))
 				AssetRootPath = FileManager.GetDirectoryPath(System.Configuration.ConfigurationManager.AppSettings["AssetRootPath"].Trim());
 			if (!string.IsNullOrWhiteSpace(System.Configuration.ConfigurationManager.AppSettings["SourceRootPath"]))
@@ -328,35 +328,35 @@ namespace BrowserCacheBustingUtilities
 				ExcludedSourceFolderPaths = ProcessFilePathArguments(System.Configuration.ConfigurationManager.AppSettings["ExcludedSourceFolderPaths"].Trim(), PathType.Directory);
 			if (!string.IsNullOrWhiteSpace(System.Configuration.ConfigurationManager.AppSettings["AssetFilePathsFilter"]))
 				AssetFilePathsFilter = ProcessFilePathArguments(System.Configuration.ConfigurationManager.AppSettings["AssetFilePathsFilter"].Trim());
-			Filter fileNameFilter;
+			Filter filterType;
 			if (!string.IsNullOrWhiteSpace(System.Configuration.ConfigurationManager.AppSettings["AssetFilePathsFilterType"]))
-				if (Enum.TryParse(System.Configuration.ConfigurationManager.AppSettings["AssetFilePathsFilterType"].Trim(), out fileNameFilter))
-					AssetFilePathsFilterType = fileNameFilter;
+				if (Enum.TryParse(System.Configuration.ConfigurationManager.AppSettings["AssetFilePathsFilterType"].Trim(), out filterType))
+					AssetFilePathsFilterType = filterType;
 			if (!string.IsNullOrWhiteSpace(System.Configuration.ConfigurationManager.AppSettings["AssetFileNamesFilter"]))
 				AssetFileNamesFilter = ProcessFilePathArguments(System.Configuration.ConfigurationManager.AppSettings["AssetFileNamesFilter"].Trim());
 			if (!string.IsNullOrWhiteSpace(System.Configuration.ConfigurationManager.AppSettings["AssetFileNamesFilterType"]))
-				if (Enum.TryParse(System.Configuration.ConfigurationManager.AppSettings["AssetFileNamesFilterType"].Trim(), out fileNameFilter))
-					AssetFileNamesFilterType = fileNameFilter;
+				if (Enum.TryParse(System.Configuration.ConfigurationManager.AppSettings["AssetFileNamesFilterType"].Trim(), out filterType))
+					AssetFileNamesFilterType = filterType;
 			if (!string.IsNullOrWhiteSpace(System.Configuration.ConfigurationManager.AppSettings["AssetFileExtensionsFilter"]))
 				AssetFileExtensionsFilter = ProcessFilePathArguments(System.Configuration.ConfigurationManager.AppSettings["AssetFileExtensionsFilter"].Trim(), PathType.Extension);
 			if (!string.IsNullOrWhiteSpace(System.Configuration.ConfigurationManager.AppSettings["AssetFileExtensionsFilterType"]))
-				if (Enum.TryParse(System.Configuration.ConfigurationManager.AppSettings["AssetFileExtensionsFilterType"].Trim(), out fileNameFilter))
-					AssetFileExtensionsFilterType = fileNameFilter;
+				if (Enum.TryParse(System.Configuration.ConfigurationManager.AppSettings["AssetFileExtensionsFilterType"].Trim(), out filterType))
+					AssetFileExtensionsFilterType = filterType;
 			if (!string.IsNullOrWhiteSpace(System.Configuration.ConfigurationManager.AppSettings["SourceFilePathsFilter"]))
 				SourceFilePathsFilter = ProcessFilePathArguments(System.Configuration.ConfigurationManager.AppSettings["SourceFilePathsFilter"].Trim());
 			if (!string.IsNullOrWhiteSpace(System.Configuration.ConfigurationManager.AppSettings["SourceFilePathsFilterType"]))
-				if (Enum.TryParse(System.Configuration.ConfigurationManager.AppSettings["SourceFilePathsFilterType"].Trim(), out fileNameFilter))
-					SourceFilePathsFilterType = fileNameFilter;
+				if (Enum.TryParse(System.Configuration.ConfigurationManager.AppSettings["SourceFilePathsFilterType"].Trim(), out filterType))
+					SourceFilePathsFilterType = filterType;
 			if (!string.IsNullOrWhiteSpace(System.Configuration.ConfigurationManager.AppSettings["SourceFileNamesFilter"]))
 				SourceFileNamesFilter = ProcessFilePathArguments(System.Configuration.ConfigurationManager.AppSettings["SourceFileNamesFilter"].Trim());
 			if (!string.IsNullOrWhiteSpace(System.Configuration.ConfigurationManager.AppSettings["SourceFileNamesFilterType"]))
-				if (Enum.TryParse(System.Configuration.ConfigurationManager.AppSettings["SourceFileNamesFilterType"].Trim(), out fileNameFilter))
-					SourceFileNamesFilterType = fileNameFilter;
+				if (Enum.TryParse(System.Configuration.ConfigurationManager.AppSettings["SourceFileNamesFilterType"].Trim(), out filterType))
+					SourceFileNamesFilterType = filterType;
 			if (!string.IsNullOrWhiteSpace(System.Configuration.ConfigurationManager.AppSettings["SourceFileExtensionsFilter"]))
 				SourceFileExtensionsFilter = ProcessFilePathArguments(System.Configuration.ConfigurationManager.AppSettings["SourceFileExtensionsFilter"].Trim(), PathType.Extension);
 			if (!string.IsNullOrWhiteSpace(System.Configuration.ConfigurationManager.AppSettings["SourceFileExtensionsFilterType"]))
-				if (Enum.TryParse(System.Configuration.ConfigurationManager.AppSettings["SourceFileExtensionsFilterType"].Trim(), out fileNameFilter))
-					SourceFileExtensionsFilterType = fileNameFilter;
+				if (Enum.TryParse(System.Configuration.ConfigurationManager.AppSettings["SourceFileExtensionsFilterType"].Trim(), out filterType))
+					SourceFileExtensionsFilterType = filterType;
 			if (!string.IsNullOrWhiteSpace(System.Configuration.ConfigurationManager.AppSettings["IncludedDomainNames"]))
 				IncludedDomainNames = ProcessFilePathArguments(System.Configuration.ConfigurationManager.AppSettings["IncludedDomainNames"].Trim());
 			if (!string.IsNullOrWhiteSpace(System.Configuration.ConfigurationManager.AppSettings["DeleteOldFileVersions"]))

@@ -35,8 +35,8 @@ public class PageTypeBuilderSortOrderChecker : Task
         // including "true", keeps them as warnings.
         var treatAsErrors = TreatAsErrors.ItemSpec.Trim() == "1";
 
-        var returnValue = new SortOrderChecker().CheckSortOrders(SortOrderChecker.RunType.BuildTask, folderPath, treatAsErrors, this);
+        var sortOrdersAreValid = new SortOrderChecker().CheckSortOrders(SortOrderChecker.RunType.BuildTask, folderPath, treatAsErrors, this);
         // Problems fail the build only when they are logged as errors; warnings let it go on.
-        return returnValue || !treatAsErrors;
+        return sortOrdersAreValid || !treatAsErrors;
     }
 }

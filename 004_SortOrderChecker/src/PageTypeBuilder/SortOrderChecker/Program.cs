@@ -58,11 +58,11 @@ namespace PageTypeBuilder.SortOrderChecker
             if (action == Action.CheckSortOrders || action == Action.CheckSortOrdersPostBuild)
             {
                 var checker = new SortOrderChecker();
-                var foundPropertySortOrderErrors = checker.CheckSortOrders(SortOrderChecker.RunType.CommandLine, binFolder.FullName, false, null);
+                var sortOrdersAreValid = checker.CheckSortOrders(SortOrderChecker.RunType.CommandLine, binFolder.FullName, false, null);
 
                 // The post-build variant exits with -1 when problems are found. A plain check
                 // still waits for Enter below.
-                if (action == Action.CheckSortOrdersPostBuild && !foundPropertySortOrderErrors)
+                if (action == Action.CheckSortOrdersPostBuild && !sortOrdersAreValid)
                 {
                     Environment.Exit(-1);
                 }
@@ -92,12 +92,12 @@ namespace PageTypeBuilder.SortOrderChecker
                 if (argument.StartsWith("-t:"))
                 {
                     var actionValue = GetValue(argument.Substring(3));
-                    Action temp;
+                    Action parsedAction;
                     // Enum.TryParse accepts a number such as "2" as well as a member name. An
                     // unparseable value leaves the previous action unchanged.
-                    if (Enum.TryParse(actionValue, out temp))
+                    if (Enum.TryParse(actionValue, out parsedAction))
                     {
-                        action = temp;
+                        action = parsedAction;
                     }
                 }
                 else if (argument.StartsWith("-b:"))
