@@ -580,12 +580,11 @@ namespace BrowserCacheBustingUtilities
 					var index = content.IndexOf(originalFileInfo.Name, StringComparison.CurrentCultureIgnoreCase);
 					while (index != -1)
 					{
-						var indexLength = originalFileInfo.Name.Length;
 						var pathBefore = GetPathBefore(content, index - 1);
 						// This collects the text around the match. It reads back to the nearest
 						// delimiter for the path before the name, and forward to the next
 						// delimiter for the text after it.
-						var pathAfter = GetPathAfter(content, index + indexLength);
+						var pathAfter = GetPathAfter(content, index + originalFileInfo.Name.Length);
 						var path = pathBefore;
 						if (!CheckHost(ref pathBefore))
 						{
@@ -609,7 +608,7 @@ namespace BrowserCacheBustingUtilities
 						// location.
 						if (pathBefore.StartsWith("/") || pathBefore.StartsWith("~/"))
 							originalFilePath = SourceRootPath;
-						if (!IsPathValid(pathBefore, originalFilePath, assetFile, sourceFile))
+						if (!IsPathValid(pathBefore, originalFilePath, assetFile))
 						{
 							index = content.IndexOf(originalFileInfo.Name, index + 1, StringComparison.CurrentCultureIgnoreCase);
 							continue;
@@ -704,10 +703,9 @@ namespace BrowserCacheBustingUtilities
 		/// This resolves the reference's directory part against the directory of originalFilePath
 		/// and compares the result with the asset's directory, ignoring case.
 		/// </summary>
-		private static bool IsPathValid(string pathBefore, string originalFilePath, Asset asset, Asset sourceFile)
+		private static bool IsPathValid(string pathBefore, string originalFilePath, Asset asset)
 		{
-			var path = pathBefore;
-			var paths = path.Split(new[] { "/", @"\" }, StringSplitOptions.RemoveEmptyEntries).ToList();
+			var paths = pathBefore.Split(new[] { "/", @"\" }, StringSplitOptions.RemoveEmptyEntries).ToList();
 			// Everything after the last directory separator is dropped, which leaves the
 			// containing directory of a file path.
 			var sourcePath = originalFilePath.Substring(0, originalFilePath.LastIndexOf(Path.DirectorySeparatorChar));

@@ -52,10 +52,7 @@ namespace PageTypeBuilder.SortOrderChecker
                 var definitionProperties = GetPageTypeProperties(definition.Type).Select(property => new Tuple<bool, PropertyInfo, PropertyInfo>(false, property, null)).ToList();
                 foreach (var propertyGroupProperty in GetPropertyGroupProperties(definition.Type))
                 {
-                    // Copies the loop variable so the lambda below captures this iteration's group
-                    // property.
-                    var propertyGroupProperty1 = propertyGroupProperty;
-                    definitionProperties.AddRange(GetPageTypeProperties(propertyGroupProperty.PropertyType).Select(groupProperty => new Tuple<bool, PropertyInfo, PropertyInfo>(true, groupProperty, propertyGroupProperty1)));
+                    definitionProperties.AddRange(GetPageTypeProperties(propertyGroupProperty.PropertyType).Select(groupProperty => new Tuple<bool, PropertyInfo, PropertyInfo>(true, groupProperty, propertyGroupProperty)));
                 }
 
                 var withSortOrder = new Dictionary<string, Data>();
@@ -131,8 +128,7 @@ namespace PageTypeBuilder.SortOrderChecker
                             {
                                 // The key with dots replaced by dashes is shown next to the dotted
                                 // key for each reported property.
-                                var temp = property.Key.Replace(".", "-");
-                                duplicateSortOrders.AppendLine(string.Format("{0} ({1})", property.Key, temp));
+                                duplicateSortOrders.AppendLine(string.Format("{0} ({1})", property.Key, property.Key.Replace(".", "-")));
                                 // Counts properties, not groups. Three properties sharing one
                                 // order add three.
                                 duplicateCount++;
@@ -149,8 +145,7 @@ namespace PageTypeBuilder.SortOrderChecker
 
                         foreach (var property in withoutSortOrder)
                         {
-                            var temp = property.Key.Replace(".", "-");
-                            duplicateSortOrders.AppendLine(string.Format("{0} ({1})", property.Key, temp));
+                            duplicateSortOrders.AppendLine(string.Format("{0} ({1})", property.Key, property.Key.Replace(".", "-")));
                             unDefinedCount++;
                         }
                     }
